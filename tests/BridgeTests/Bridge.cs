@@ -14,6 +14,14 @@ namespace BridgeTests
     /// </summary>
     internal sealed class Bridge : IDisposable
     {
+        /// <summary>
+        /// The controls both bridges offer, in the order get_controls lists them.
+        /// </summary>
+        public static readonly string[] ControlKeys =
+        {
+            "aemode", "imagequality", "drivemode", "meteringmode", "iso", "shutterspeed", "aperture", "exposurecompensation", "picturestyle", "focusmode", "evfafmode"
+        };
+
         private static readonly JavaScriptSerializer Serializer = new JavaScriptSerializer();
         private readonly Process process;
         private int nextId;

@@ -53,7 +53,7 @@ namespace BridgeTests
                 var controls = Bridge.Items<Dictionary<string, object>>(bridge.Call("get_controls")["controls"]);
 
                 Assert.Equal(
-                    new[] { "aemode", "imagequality", "drivemode", "meteringmode", "iso", "shutterspeed", "aperture", "exposurecompensation", "picturestyle", "focusmode", "evfafmode" },
+                    Bridge.ControlKeys,
                     controls.Select(control => (string)control["key"]));
                 var iso = controls[4];
                 Assert.Equal("72", iso["currentValue"]);

@@ -81,7 +81,7 @@ namespace BridgeTests
                 var controls = Bridge.Items<Dictionary<string, object>>(bridge.Call("get_controls")["controls"]);
 
                 Assert.Equal(
-                    new[] { "aemode", "imagequality", "drivemode", "meteringmode", "iso", "shutterspeed", "aperture", "exposurecompensation", "picturestyle", "focusmode", "evfafmode" },
+                    Bridge.ControlKeys,
                     controls.Select(control => (string)control["key"]));
                 var aeMode = controls[0];
                 Assert.Equal("P", aeMode["currentLabel"]);
