@@ -161,8 +161,6 @@ namespace EDSDKLib
             public bool SessionOpen;
             public EdsObjectEventHandler ObjectHandler;
             public IntPtr ObjectContext;
-            public EdsPropertyEventHandler PropertyHandler;
-            public EdsStateEventHandler StateHandler;
             public int FrameNumber;
             public int FileNumber;
 
@@ -289,20 +287,15 @@ namespace EDSDKLib
             return EDS_ERR_OK;
         }
 
+        // This camera raises no property or state events, so those handlers are accepted and not kept.
         public static uint EdsSetPropertyEventHandler(IntPtr inCameraRef, uint inEvent, EdsPropertyEventHandler inPropertyEventHandler, IntPtr inContext)
         {
-            var target = CameraOf(inCameraRef, false);
-            if (target == null) return EDS_ERR_INVALID_HANDLE;
-            target.PropertyHandler = inPropertyEventHandler;
-            return EDS_ERR_OK;
+            return CameraOf(inCameraRef, false) == null ? EDS_ERR_INVALID_HANDLE : EDS_ERR_OK;
         }
 
         public static uint EdsSetCameraStateEventHandler(IntPtr inCameraRef, uint inEvent, EdsStateEventHandler inStateEventHandler, IntPtr inContext)
         {
-            var target = CameraOf(inCameraRef, false);
-            if (target == null) return EDS_ERR_INVALID_HANDLE;
-            target.StateHandler = inStateEventHandler;
-            return EDS_ERR_OK;
+            return CameraOf(inCameraRef, false) == null ? EDS_ERR_INVALID_HANDLE : EDS_ERR_OK;
         }
 
         public static uint EdsGetPropertyData(IntPtr inRef, uint inPropertyID, int inParam, out uint outPropertyData)
