@@ -367,10 +367,22 @@ namespace CanonEdsdkBridge
 
                 var downloads = new List<IDictionary<string, object>>();
                 // A download failure throws out of the loop; DownloadDirectoryItem releases its
-                // own item, but items still in the list are not released here.
-                foreach (var dirItem in dirItems)
+                // own item, and the items not reached yet are cancelled and released here.
+                for (var index = 0; index < dirItems.Count; index++)
                 {
-                    downloads.Add(DownloadDirectoryItem(dirItem, outputDir));
+                    try
+                    {
+                        downloads.Add(DownloadDirectoryItem(dirItems[index], outputDir));
+                    }
+                    catch
+                    {
+                        for (var rest = index + 1; rest < dirItems.Count; rest++)
+                        {
+                            EDSDK.EdsDownloadCancel(dirItems[rest]);
+                            EDSDK.EdsRelease(dirItems[rest]);
+                        }
+                        throw;
+                    }
                 }
 
                 IDictionary<string, object> result = null;
@@ -655,6 +667,14 @@ namespace CanonEdsdkBridge
             if (camera != IntPtr.Zero)
             {
                 return;
+            }
+
+            // A list kept from an earlier call that found no camera is released before it is
+            // replaced.
+            if (cameraList != IntPtr.Zero)
+            {
+                EDSDK.EdsRelease(cameraList);
+                cameraList = IntPtr.Zero;
             }
 
             Check(EDSDK.EdsGetCameraList(out cameraList), "Cannot enumerate cameras");

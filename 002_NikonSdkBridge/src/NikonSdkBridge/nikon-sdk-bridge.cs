@@ -570,23 +570,27 @@ namespace NikonSdkBridge
 
         /// <summary>
         /// Only the attached camera's removal counts. Clearing sessionOpen makes the next command
-        /// reconnect through EnsureSessionOpen.
+        /// reconnect through EnsureSessionOpen. It takes the sync lock, so a running command keeps
+        /// its device until it returns.
         /// </summary>
         private void HandleDeviceRemoved(NikonManager sender, NikonDevice removedDevice)
         {
-            if (removedDevice == null || device == null)
+            lock (sync)
             {
-                return;
-            }
+                if (removedDevice == null || device == null)
+                {
+                    return;
+                }
 
-            if (removedDevice.Id != device.Id)
-            {
-                return;
-            }
+                if (removedDevice.Id != device.Id)
+                {
+                    return;
+                }
 
-            device = null;
-            liveViewActive = false;
-            sessionOpen = false;
+                device = null;
+                liveViewActive = false;
+                sessionOpen = false;
+            }
         }
 
         private bool TryAttachMatchingDevice()
