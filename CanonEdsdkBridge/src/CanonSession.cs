@@ -786,19 +786,19 @@ namespace CanonEdsdkBridge
                 Application.DoEvents();
             }
 
-            uint device = 0;
-            uint deviceErr = GetPropertyUInt32WithBusyRetry(EDSDK.PropID_Evf_OutputDevice, out device);
-            if (deviceErr != EDSDK.EDS_ERR_OK)
+            uint outputDevice = 0;
+            uint outputDeviceErr = GetPropertyUInt32WithBusyRetry(EDSDK.PropID_Evf_OutputDevice, out outputDevice);
+            if (outputDeviceErr != EDSDK.EDS_ERR_OK)
             {
-                throw CanonEdsdkException.ForError(deviceErr, "Cannot read EVF output device");
+                throw CanonEdsdkException.ForError(outputDeviceErr, "Cannot read EVF output device");
             }
 
             // OR-ing keeps any other output device, such as the camera's own screen, still
             // enabled.
-            if ((device & EDSDK.EvfOutputDevice_PC) == 0)
+            if ((outputDevice & EDSDK.EvfOutputDevice_PC) == 0)
             {
-                device |= EDSDK.EvfOutputDevice_PC;
-                CheckWithBusyRetry(() => EDSDK.EdsSetPropertyData(camera, EDSDK.PropID_Evf_OutputDevice, 0, sizeof(uint), device), "Cannot route EVF to PC");
+                outputDevice |= EDSDK.EvfOutputDevice_PC;
+                CheckWithBusyRetry(() => EDSDK.EdsSetPropertyData(camera, EDSDK.PropID_Evf_OutputDevice, 0, sizeof(uint), outputDevice), "Cannot route EVF to PC");
                 Thread.Sleep(200);
                 Application.DoEvents();
             }
@@ -822,13 +822,13 @@ namespace CanonEdsdkBridge
             // the EVF changes that follow.
             ReleaseCameraInteractionState();
 
-            uint device = 0;
-            if (GetPropertyUInt32WithBusyRetry(EDSDK.PropID_Evf_OutputDevice, out device, 8, 120) == EDSDK.EDS_ERR_OK &&
-                (device & EDSDK.EvfOutputDevice_PC) != 0)
+            uint outputDevice = 0;
+            if (GetPropertyUInt32WithBusyRetry(EDSDK.PropID_Evf_OutputDevice, out outputDevice, 8, 120) == EDSDK.EDS_ERR_OK &&
+                (outputDevice & EDSDK.EvfOutputDevice_PC) != 0)
             {
-                device &= ~EDSDK.EvfOutputDevice_PC;
+                outputDevice &= ~EDSDK.EvfOutputDevice_PC;
                 RetryBusy(
-                    () => EDSDK.EdsSetPropertyData(camera, EDSDK.PropID_Evf_OutputDevice, 0, sizeof(uint), device),
+                    () => EDSDK.EdsSetPropertyData(camera, EDSDK.PropID_Evf_OutputDevice, 0, sizeof(uint), outputDevice),
                     attempts: 8,
                     sleepMs: 120
                 );
