@@ -8,9 +8,9 @@ namespace Nikon
         private NkMAIDArray _array;
         private byte[] _buffer;
 
-        internal NikonArray(NkMAIDArray a, byte[] buffer)
+        internal NikonArray(NkMAIDArray array, byte[] buffer)
         {
-            _array = a;
+            _array = array;
             // The stored pData is zeroed, so callers read the data through Buffer rather than
             // through the pointer.
             _array.pData = IntPtr.Zero;

@@ -850,7 +850,7 @@ namespace NikonSdkBridge
                         Console.Error.Flush();
                         return;
                     default:
-                        Console.Error.WriteLine("[NikonSdkBridge] " + label + " unsupported capability type: " + device.GetCapabilityType(capability) + ".");
+                        Console.Error.WriteLine("[NikonSdkBridge] " + label + " unsupported capability type: " + capabilityType + ".");
                         Console.Error.Flush();
                         return;
                 }

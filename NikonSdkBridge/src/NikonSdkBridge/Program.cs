@@ -18,7 +18,7 @@ namespace NikonSdkBridge
         static int Main(string[] args)
         {
             // Manejador global para capturar crashes no manejados
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler((s, e) =>
+            AppDomain.CurrentDomain.UnhandledException += (s, e) =>
             {
                 try
                 {
@@ -26,7 +26,7 @@ namespace NikonSdkBridge
                     Console.Error.Flush();
                 }
                 catch { }
-            });
+            };
 
             // UTF-8 is used in both directions so non-ASCII paths and labels survive the pipe.
             Console.InputEncoding = Encoding.UTF8;
