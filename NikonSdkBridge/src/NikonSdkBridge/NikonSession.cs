@@ -175,7 +175,7 @@ namespace NikonSdkBridge
                 }
 
                 NikonEnum enumValue;
-                if (!NikonControlExtensions.TryGetEnumControl(device, capability, out enumValue))
+                if (!device.TryGetEnumControl(capability, out enumValue))
                 {
                     throw new InvalidOperationException("Nikon control is not exposed as preset enum by the camera: " + key);
                 }
@@ -827,7 +827,7 @@ namespace NikonSdkBridge
                         return;
                     case eNkMAIDCapType.kNkMAIDCapType_Enum:
                         NikonEnum enumValue;
-                        if (!NikonControlExtensions.TryGetEnumControl(device, capability, out enumValue) || enumValue.Length <= 0)
+                        if (!device.TryGetEnumControl(capability, out enumValue) || enumValue.Length <= 0)
                         {
                             Console.Error.WriteLine("[NikonSdkBridge] " + label + " enum capability is empty.");
                             Console.Error.Flush();
@@ -875,7 +875,7 @@ namespace NikonSdkBridge
             }
 
             NikonEnum enumValue;
-            if (!NikonControlExtensions.TryGetEnumControl(device, capability, out enumValue) || enumValue.Length <= 0)
+            if (!device.TryGetEnumControl(capability, out enumValue) || enumValue.Length <= 0)
             {
                 return null;
             }
